@@ -45,8 +45,8 @@ namespace BR.Adi
             // 在这里执行定时任务
             Console.WriteLine("定时任务执行: {0:HH:mm:ss.fff}", e.SignalTime);
             // The value is not returned here. It arrives through the ValueRead event in
-            // variable_read.
-            variable.ReadValue();
+            // variable_read. Until cpu_Connected has created the variable, a tick reads nothing.
+            variable?.ReadValue();
         }
         private static void service_Connected(object sender, PviEventArgs e)
         {
